@@ -1,0 +1,1172 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal partial class Module1
+{
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _getFiberPtrId();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void _amsg_exit(int p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void __security_init_cookie();
+
+    // Static variables
+    [FixedAddressValueType]
+    internal static int isUninitialized;
+
+    [FixedAddressValueType]
+    internal static b.Progress.State vtablesState;
+
+    [FixedAddressValueType]
+    internal static bool appDomainReady;
+
+    [FixedAddressValueType]
+    internal static b.Progress.State nativeState;
+
+    [FixedAddressValueType]
+    internal static int isInitialized;
+
+    [FixedAddressValueType]
+    internal static b.Progress.State processState;
+
+    [FixedAddressValueType]
+    internal static b.Progress.State appDomainState;
+
+    [FixedAddressValueType]
+    internal static uint __exit_list_size_app_domain;
+
+    [FixedAddressValueType]
+    internal static b.g domainHandle;
+
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void Sleep(uint p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowLoadError(string p0, Exception p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowLoadError(string p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ReportFatalError();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowNestedLoadError(Exception p0, Exception p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void RegisterUninitializer(EventHandler p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void _cexit();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void terminate();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe std.n* ConstructString(std.n* p0, std.n* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void DestroyString(std.n* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* StringChars(std.n* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe std.n* ConstructString(std.n* p0, sbyte* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int __CxxQueryExceptionSize();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxDetectRethrow(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe std.exception* ConstructException(std.exception* p0, std.exception* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void _invalid_parameter_noinfo();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void GetLocalTime(_SYSTEMTIME* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint GetTickCount();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint WaitForSingleObject(void* p0, uint p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int atoi(sbyte* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe std.exception* ConstructException(std.exception* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void DestroyException(std.exception* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void ReleaseObject(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void delete(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* @new(uint p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void LeaveCriticalSection(_RTL_CRITICAL_SECTION* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void EnterCriticalSection(_RTL_CRITICAL_SECTION* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void DeleteCriticalSection(_RTL_CRITICAL_SECTION* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void InitializeCriticalSection(_RTL_CRITICAL_SECTION* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int TerminateThread(void* p0, uint p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int GetExitCodeThread(void* p0, uint* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int SetEvent(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* CreateEventA(_SECURITY_ATTRIBUTES* p0, int p1, int p2, sbyte* p3);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int CloseHandle(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void free(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* malloc(uint p0);
+
+    /// <summary>
+    /// Returns true when no loader-lock reason has been recorded, or when a vcclrit reason is set;
+    /// otherwise it is true only if the DllMain reason is neither 0 nor 1.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool CanInitialize()
+    {
+        if (__native_dllmain_reason == uint.MaxValue || __native_vcclrit_reason != uint.MaxValue)
+        {
+            return true;
+        }
+        return __native_dllmain_reason != 1u && __native_dllmain_reason != 0u;
+    }
+
+    internal static unsafe int KeepAliveCallback(void* cookie)
+    {
+        GC.KeepAlive(int.MaxValue);
+        return 0;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool NeedsCleanup()
+    {
+        return ec() && !be || ed() && !bg && __native_startup_state == 0;
+    }
+
+    internal static void ResetInitialized()
+    {
+        Module1.isInitialized = 0;
+    }
+
+    internal static void ResetUninitialized()
+    {
+        Module1.isUninitialized = 0;
+    }
+
+    internal static void ResetAppDomainReady()
+    {
+        Module1.appDomainReady = false;
+    }
+
+    internal static void ResetProcessState()
+    {
+        Module1.processState = (b.Progress.State)(0);
+    }
+
+    internal static void ResetNativeState()
+    {
+        Module1.nativeState = (b.Progress.State)(0);
+    }
+
+    internal static void ResetAppDomainState()
+    {
+        Module1.appDomainState = (b.Progress.State)(0);
+    }
+
+    internal static void ResetVtablesState()
+    {
+        Module1.vtablesState = (b.Progress.State)(0);
+    }
+
+    internal static unsafe void InitializeDefaultDomain(b.LanguageSupport* t)
+    {
+        Module1.SetMessage((c*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        Module1.ef();
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* t)
+    {
+        Module1.SetMessage((c*)t, "The C++ module failed to load during registration for the unload events.\n");
+        Module1.RegisterUninitializer(OnDomainUnload);
+    }
+
+    internal static void RunAppExitCallback()
+    {
+        _app_exit_callback();
+    }
+
+    /// <summary>
+    /// _cexit runs only if bk is set, and the startup state is reset with it so a later load can
+    /// start over.
+    /// </summary>
+    internal static unsafe int UninitializeDefaultDomain(void* cookie)
+    {
+        _exit_callback();
+        be = false;
+        if (bk)
+        {
+            _cexit();
+            __native_startup_state = (__enative_startup_state)(0);
+            bk = false;
+        }
+        bg = false;
+        return 0;
+    }
+
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [PrePrepareMethod]    
+    internal static void OnDomainUnload(object source, EventArgs arguments)
+    {
+        // The exchange makes the unload body run at most once even if the event fires more than
+        // once, and only after initialisation completed.
+        if (isInitialized != 0 && System.Threading.Interlocked.Exchange(ref isUninitialized, 1) == 0)
+        {
+            bool v = System.Threading.Interlocked.Decrement(ref bh) == 0;
+            _app_exit_callback();
+            if (v)
+            {
+                ew();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Drops the count and runs the exit callbacks; the last remover (count reaching zero) also
+    /// runs ew. Any failure here is raised together with the original load error rather than hiding
+    /// it.
+    /// </summary>
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static unsafe void CleanupAfterFailure(b.LanguageSupport* t, Exception innerException)
+    {
+        try
+        {
+            bool v = System.Threading.Interlocked.Decrement(ref bh) == 0;
+            RunAppExitCallback();
+            if (v)
+            {
+                ew();
+            }
+        }
+        catch (Exception ex2)
+        {
+            ThrowNestedLoadError(innerException, ex2);
+        }
+        catch
+        {
+            ThrowNestedLoadError(innerException, null);
+            return;
+        }
+    }
+
+    /// <summary>
+    /// The first SetMessage text is what ThrowLoadError reports if initialisation fails. The empty
+    /// try with work in finally makes sure the increment of bh and setting the flag cannot be split
+    /// by an asynchronous abort, so cleanup runs only when the count really went up.
+    /// </summary>
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static unsafe void InitializeModule(b.LanguageSupport* t)
+    {
+        bool flag = false;
+        RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            Module1.SetMessage((c*)t, "The C++ module failed to load.\n");
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                System.Threading.Interlocked.Increment(ref bh);
+                flag = true;
+            }
+            Module1.et(t);
+        }
+        catch (Exception ex2)
+        {
+            // Undoes the count only if it was raised; otherwise CleanupAfterFailure would
+            // decrement a count this call never incremented.
+            if (flag)
+            {
+                Module1.CleanupAfterFailure(t, ex2);
+            }
+            Module1.ThrowLoadError(GetMessage((c*)t), ex2);
+        }
+        catch
+        {
+            if (flag)
+            {
+                Module1.CleanupAfterFailure(t, null);
+            }
+            Module1.ThrowLoadError(GetMessage((c*)t), null);
+        }
+    }
+
+    internal static unsafe b.LanguageSupport* ConstructSupport(b.LanguageSupport* t)
+    {
+        Module1.AllocMessageHandle((c*)t);
+        return t;
+    }
+
+    internal static unsafe void DestroySupport(b.LanguageSupport* t)
+    {
+        Module1.FreeMessageHandle((c*)t);
+    }
+
+    /// <summary>
+    /// A message holder is one 32-bit slot holding a GCHandle, stored as an int, so this code
+    /// assumes a 32-bit process. SetMessage and GetMessage need Alloc to have run first, and
+    /// FreeMessageHandle zeroes the slot so a stale handle is not reused.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal static unsafe c* AllocMessageHandle(c* t)
+    {
+        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+        *(int*)t = intPtr.ToInt32();
+        return t;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe void FreeMessageHandle(c* t)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)t);
+        GCHandle gcHandle = (GCHandle)intPtr;
+        gcHandle.Free();
+        *(int*)t = 0;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe c* SetMessage(c* t, string message)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)t);
+        GCHandle gcHandle = (GCHandle)intPtr;
+        gcHandle.Target = message;
+        return t;
+    }
+
+    internal static unsafe string GetMessage(c* t)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)t);
+        GCHandle gcHandle = (GCHandle)intPtr;
+        return (string)gcHandle.Target;
+    }
+
+    internal static unsafe void RegisterExitHandler()
+    {
+        _atexit_m_appdomain((delegate*<void>)(&fk));
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool EnsureReady()
+    {
+        if (!fi())
+        {
+            fh();
+        }
+        return fi();
+    }
+
+    /// <summary>
+    /// Both exit lists start with 128 bytes, which is 32 entries of 4-byte function pointers; begin
+    /// and end start equal, meaning the list is empty. _initatexit_m reports 0 if the runtime is
+    /// not ready, while the app-domain version always reports 1.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal static unsafe int _initatexit_m()
+    {
+        bool flag = true;
+        int result = 0;
+        if (EnsureReady() == flag)
+        {
+            IntPtr intPtr = Marshal.AllocHGlobal(128);
+            bs = (delegate*<void>*)intPtr.ToPointer();
+            br = bs;
+            bq = 32u;
+            result = 1;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe int _initatexit_app_domain()
+    {
+        bool flag = true;
+        if (EnsureReady() == flag)
+        {
+            IntPtr intPtr = Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)intPtr.ToPointer();
+            __onexitend_app_domain = __onexitbegin_app_domain;
+            __exit_list_size_app_domain = 32u;
+        }
+        return 1;
+    }
+
+    /// <summary>
+    /// A zero slot means no handle was stored, and null is returned instead of building a GCHandle
+    /// from 0.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal static unsafe ValueType GetDomainHandle(b.g* t)
+    {
+        uint num = (uint)(*(int*)t);
+        if (num != 0)
+        {
+            IntPtr intPtr = new IntPtr(num);
+            return (ValueType)(GCHandle.FromIntPtr(intPtr));
+        }
+        return null;
+    }
+
+    [DebuggerStepThrough]
+    internal static ModuleHandle GetThisModuleHandle()
+    {
+        return typeof(b.ThisModule).Module.ModuleHandle;
+    }
+
+    /// <summary>
+    /// Treats the pointer value as a metadata token of this module and turns it into a callable
+    /// function pointer.
+    /// </summary>
+    [DebuggerStepThrough]
+    internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
+    {
+        IntPtr intPtr;
+        RuntimeMethodHandle runtimeMethodHandle;
+        ModuleHandle moduleHandle = GetThisModuleHandle();
+        runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int)methodToken);
+        intPtr = runtimeMethodHandle.GetFunctionPointer();
+        return (delegate*<void*>)intPtr.ToPointer();
+    }
+
+    internal static unsafe void DeleteCritSec(CCritSec* t)
+    {
+        Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)t);
+    }
+
+    internal static unsafe void ReleaseLock(CAutoLock* t)
+    {
+        Module1.LeaveCriticalSection((_RTL_CRITICAL_SECTION*)(*(int*)t));
+    }
+
+    internal static unsafe void delete(void* t, void* place)
+    {}
+
+    /// <summary>
+    /// The message string lives at offset 12 of the logic_error object.
+    /// </summary>
+    internal static unsafe sbyte* GetErrorText(std.logic_error* t)
+    {
+        return Module1.StringChars((std.n*)((byte*)t + 12));
+    }
+
+    /// <summary>
+    /// Allocates the process-wide queue block holding one GC handle. If GCHandle.Alloc throws, the
+    /// block is deleted in finally and g_pQueue keeps its old value.
+    /// </summary>
+    internal static unsafe void CreateQueue()
+    {
+        q* pPtr = (q*)Module1.@new(4u);
+        bool flag = false;
+        q* result;
+        try
+        {
+            if (pPtr != null)
+            {
+                IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+                *(int*)pPtr = intPtr.ToInt32();
+                result = pPtr;
+            }
+            else
+            {
+                result = (q*)0;
+            }
+            flag = true;
+        }
+        finally
+        {
+            if (!flag)
+            {
+                Module1.delete(pPtr);
+            }
+        }
+        g_pQueue = result;
+    }
+
+    /// <summary>
+    /// The first int of the main object is an initialised flag; a second call returns at once, so
+    /// no second GC handle is allocated over the first.
+    /// </summary>
+    internal static unsafe int InitMain(CMain* t)
+    {
+        if (*(int*)t != 0)
+        {
+            return 0;
+        }
+        p* pPtr = (p*)Module1.@new(4u);
+        bool flag = false;
+        p* ptr;
+        try
+        {
+            if (pPtr != null)
+            {
+                IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+                *(int*)pPtr = intPtr.ToInt32();
+                ptr = pPtr;
+            }
+            else
+            {
+                ptr = (p*)0;
+            }
+            flag = true;
+        }
+        finally
+        {
+            if (!flag)
+            {
+                Module1.delete(pPtr);
+            }
+        }
+        *(int*)((byte*)t + 2168) = (int)ptr;
+        *(int*)t = 1;
+        return 0;
+    }
+
+    /// <summary>
+    /// Closes the device first when the open flag at offset 4 is set, then frees the per-instance
+    /// handle block and clears the initialised flag.
+    /// </summary>
+    internal static unsafe int UninitMain(CMain* t)
+    {
+        if (*(int*)((byte*)t + 4) != 0)
+        {
+            gr(t);
+        }
+        p* p0;
+        q* p1;
+        p* ptr = (p*)(*(int*)((byte*)t + 2168));
+        if (ptr != null)
+        {
+            p0 = ptr;
+            IntPtr intPtr = new IntPtr(*(int*)p0);
+            GCHandle gcHandle = (GCHandle)intPtr;
+            gcHandle.Free();
+            *(int*)p0 = 0;
+            Module1.delete(ptr);
+            *(int*)((byte*)t + 2168) = 0;
+        }
+        *(int*)t = 0;
+        // The shared queue is freed only when this is the last live object (count at most 1);
+        // otherwise other instances still use it.
+        if (g_dwObjectCount <= 1u && g_pQueue != null)
+        {
+            p1 = g_pQueue;
+            IntPtr intPtr = new IntPtr(*(int*)g_pQueue);
+            GCHandle gcHandle = (GCHandle)intPtr;
+            gcHandle.Free();
+            *(int*)p1 = 0;
+            Module1.delete(g_pQueue);
+            g_pQueue = (q*)0;
+            g_bQueue = 0;
+        }
+        return 0;
+    }
+
+    internal static unsafe void ThreadCallback(int* bRun, void* hWait, void* pUserContext)
+    {
+        if (pUserContext != null)
+        {
+            gw((CMain*)pUserContext, bRun, hWait);
+        }
+        return;
+    }
+
+    /// <summary>
+    /// Maps a controller reason number to a host event code and a pass flag, where 1 is granted and
+    /// 0 is denied. Returns 1 only when a mapping exists; for listed-but-ignored and unknown
+    /// reasons it returns 0 and leaves both outputs untouched, so callers must not read them then.
+    /// </summary>
+    internal static unsafe int MapReason(CMain* t, int ReasonNo, int* bPass, uint* dwEventCode)
+    {
+        int result = 0;
+        switch (ReasonNo)
+        {
+            // Granted events use host codes 1, 2, 3, 14, 29 and 30; all other mapped reasons are
+            // denials.
+            case 1:
+                *bPass = 1;
+                *dwEventCode = 1u;
+                result = 1;
+                break;
+            // These reasons are known but deliberately produce no host event; they fall through
+            // with result 0 like any unlisted reason.
+            case 2:
+            case 3:
+            case 4:
+            case 5:
+            case 14:
+            case 16:
+            case 17:
+            case 19:
+            case 21:
+            case 22:
+            case 26:
+            case 27:
+            case 30:
+            case 35:
+            case 36:
+                break;
+            // Denial codes run upward from 4 in reason order, skipping reasons that are ignored or
+            // granted; for example reason 6 gives 4 and reason 18 gives 13.
+            case 6:
+                *bPass = 0;
+                *dwEventCode = 4u;
+                result = 1;
+                break;
+            case 7:
+                *bPass = 0;
+                *dwEventCode = 5u;
+                result = 1;
+                break;
+            case 8:
+                *bPass = 0;
+                *dwEventCode = 6u;
+                result = 1;
+                break;
+            case 9:
+                *bPass = 0;
+                *dwEventCode = 7u;
+                result = 1;
+                break;
+            case 10:
+                *bPass = 0;
+                *dwEventCode = 8u;
+                result = 1;
+                break;
+            case 11:
+                *bPass = 0;
+                *dwEventCode = 9u;
+                result = 1;
+                break;
+            case 12:
+                *bPass = 0;
+                *dwEventCode = 10u;
+                result = 1;
+                break;
+            case 13:
+                *bPass = 0;
+                *dwEventCode = 11u;
+                result = 1;
+                break;
+            case 15:
+                *bPass = 0;
+                *dwEventCode = 12u;
+                result = 1;
+                break;
+            case 18:
+                *bPass = 0;
+                *dwEventCode = 13u;
+                result = 1;
+                break;
+            case 20:
+                *bPass = 1;
+                *dwEventCode = 2u;
+                result = 1;
+                break;
+            case 23:
+                *bPass = 1;
+                *dwEventCode = 14u;
+                result = 1;
+                break;
+            case 24:
+                *bPass = 0;
+                *dwEventCode = 15u;
+                result = 1;
+                break;
+            case 25:
+                *bPass = 1;
+                *dwEventCode = 3u;
+                result = 1;
+                break;
+            case 28:
+                *bPass = 0;
+                *dwEventCode = 16u;
+                result = 1;
+                break;
+            case 29:
+                *bPass = 0;
+                *dwEventCode = 17u;
+                result = 1;
+                break;
+            case 31:
+                *bPass = 0;
+                *dwEventCode = 18u;
+                result = 1;
+                break;
+            case 32:
+                *bPass = 0;
+                *dwEventCode = 19u;
+                result = 1;
+                break;
+            case 33:
+                *bPass = 0;
+                *dwEventCode = 20u;
+                result = 1;
+                break;
+            case 34:
+                *bPass = 0;
+                *dwEventCode = 21u;
+                result = 1;
+                break;
+            case 37:
+                *bPass = 0;
+                *dwEventCode = 22u;
+                result = 1;
+                break;
+            case 38:
+                *bPass = 0;
+                *dwEventCode = 23u;
+                result = 1;
+                break;
+            case 39:
+                *bPass = 0;
+                *dwEventCode = 24u;
+                result = 1;
+                break;
+            case 40:
+                *bPass = 0;
+                *dwEventCode = 25u;
+                result = 1;
+                break;
+            case 41:
+                *bPass = 0;
+                *dwEventCode = 26u;
+                result = 1;
+                break;
+            case 42:
+                *bPass = 0;
+                *dwEventCode = 27u;
+                result = 1;
+                break;
+            case 43:
+                *bPass = 0;
+                *dwEventCode = 28u;
+                result = 1;
+                break;
+            case 44:
+                *bPass = 1;
+                *dwEventCode = 29u;
+                result = 1;
+                break;
+            case 45:
+                *bPass = 1;
+                *dwEventCode = 30u;
+                result = 1;
+                break;
+        }
+        return result;
+    }
+
+    internal static unsafe std.j.iterator* GetHeadIterator(std.j* t, std.j.iterator* result)
+    {
+        *(int*)((byte*)result + 4) = *(int*)((byte*)t + 4);
+        *(int*)result = (int)t;
+        return result;
+    }
+
+    internal static unsafe WG3000_COMM.Core.wgWatchingService GetWatchingService(p* t)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)t);
+        GCHandle gcHandle = (GCHandle)intPtr;
+        return (WG3000_COMM.Core.wgWatchingService)gcHandle.Target;
+    }
+
+    internal static unsafe WG3000_COMM.Core.wgMjController GetController(s* t)
+    {
+        IntPtr intPtr = new IntPtr(*(int*)t);
+        GCHandle gcHandle = (GCHandle)intPtr;
+        return (WG3000_COMM.Core.wgMjController)gcHandle.Target;
+    }
+
+    /// <summary>
+    /// Node layout: left, parent and right pointers at offsets 0, 4 and 8, key at 12, color at 24
+    /// and the nil flag at 25. The accessors below must stay in step with this layout.
+    /// </summary>
+    internal static unsafe uint* NodeKey(std.v._Node* t)
+    {
+        return (uint*)((byte*)t + 12);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool KeyLess(std.m* t, uint* _Left, uint* _Right)
+    {
+        return (uint)(*(int*)_Left) < (uint)(*(int*)_Right);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool IteratorEquals(std.j.const_iterator* t, std.j.const_iterator* _Right)
+    {
+        // Comparing iterators from different containers, or one with no container, is reported as
+        // an invalid parameter before the node pointers are compared.
+        uint num = (uint)(*(int*)t);
+        if (num == 0u || (int)num != *(int*)_Right)
+        {
+            Module1._invalid_parameter_noinfo();
+        }
+        return (byte)(((*(int*)((byte*)t + 4) == *(int*)((byte*)_Right + 4)) ? 1u : 0u)) != 0;
+    }
+
+    internal static unsafe std.v._Node* IteratorNode(std.j.const_iterator* t)
+    {
+        return (std.v._Node*)(*(int*)((byte*)t + 4));
+    }
+
+    internal static unsafe sbyte* NodeIsNil(std.v._Node* t)
+    {
+        return (sbyte*)((byte*)t + 25);
+    }
+
+    internal static unsafe std.v._Node** NodeLeft(std.v._Node* t)
+    {
+        return (std.v._Node**)t;
+    }
+
+    internal static unsafe std.v._Node** NodeParent(std.v._Node* t)
+    {
+        return (std.v._Node**)((byte*)t + 4);
+    }
+
+    internal static unsafe std.v._Node** NodeRight(std.v._Node* t)
+    {
+        return (std.v._Node**)((byte*)t + 8);
+    }
+
+    /// <summary>
+    /// The head node pointer sits at offset 4 of the container; the head's parent slot holds the
+    /// root and its right slot holds the rightmost node.
+    /// </summary>
+    internal static unsafe std.v._Node** RightmostNode(std.j* t)
+    {
+        return (std.v._Node**)(*(int*)((byte*)t + 4) + 8);
+    }
+
+    internal static unsafe uint* KeyOfValue(std.u* _Val)
+    {
+        return (uint*)_Val;
+    }
+
+    internal static unsafe void DeallocateNode(std.x* t, std.v._Node* _Ptr, uint count)
+    {
+        Module1.delete(_Ptr);
+    }
+
+    internal static unsafe std.j.iterator* IteratorPrevious(std.j.iterator* t)
+    {
+        Module1.ii((std.j.const_iterator*)t);
+        return t;
+    }
+
+    internal static unsafe std.j.iterator* IteratorNext(std.j.iterator* t)
+    {
+        Module1.ih((std.j.const_iterator*)t);
+        return t;
+    }
+
+    internal static unsafe sbyte* NodeColor(std.v._Node* t)
+    {
+        return (sbyte*)((byte*)t + 24);
+    }
+
+    internal static unsafe std.v._Node** RootNode(std.j* t)
+    {
+        return (std.v._Node**)(*(int*)((byte*)t + 4) + 4);
+    }
+
+    /// <summary>
+    /// Frees a subtree by recursing into right children and looping down left children, so
+    /// recursion depth follows right links only. The byte at offset 25 marks the sentinel nil node,
+    /// which is never freed.
+    /// </summary>
+    internal static unsafe void EraseSubtree(std.j* t, std.v._Node* _Rootnode)
+    {
+        std.v._Node* node;
+        std.v._Node* next;
+        if (*(sbyte*)((byte*)_Rootnode + 25) == 0)
+        {
+            node = _Rootnode;
+            do
+            {
+                Module1.EraseSubtree(t, (std.v._Node*)(*(int*)((byte*)node + 8)));
+                next = (std.v._Node*)(*(int*)node);
+                Module1.delete(_Rootnode);
+                _Rootnode = next;
+                node = next;
+            } while (*(sbyte*)((byte*)next + 25) == 0);
+        }
+        return;
+    }
+
+    /// <summary>
+    /// Allocates a 2576-byte main object, runs its constructor, then initialises it. The returned
+    /// pointer is the device handle the host passes to every other call; null means allocation
+    /// failed.
+    /// </summary>
+    internal static unsafe void* NAHP_Init()
+    {
+        CMain* pMain;
+        CMain* ptr = (CMain*)Module1.@new(2576u);
+        bool flag = false;
+        try
+        {
+            if (ptr != null)
+            {
+                pMain = (CMain*)Module1.gm(ptr);
+            }
+            else
+            {
+                pMain = (CMain*)0;
+            }
+            flag = true;
+        }
+        finally
+        {
+            if (!flag)
+            {
+                Module1.delete(ptr);
+            }
+        }
+        if (pMain == null)
+        {
+            return (void*)0;
+        }
+        // The result of InitMain is ignored; it always returns 0 in the code shown.
+        Module1.InitMain(pMain);
+        return (void*)pMain;
+    }
+
+    /// <summary>
+    /// Tear-down must run in this order: release the handles in UninitMain, then the destructor,
+    /// then free the memory. Running delete first would leave the GC handles alive and the
+    /// destructor working on freed memory.
+    /// </summary>
+    internal static unsafe int NAHP_UnInit(void* hDeviceHandle)
+    {
+        if (hDeviceHandle == (void*)0)
+        {
+            return -1;
+        }
+        Module1.UninitMain((CMain*)hDeviceHandle);
+        Module1.gn((CMain*)hDeviceHandle);
+        Module1.delete(hDeviceHandle);
+        return 0;
+    }
+
+    internal static unsafe int NAHP_Open(void* hDeviceHandle, tagNAHPDeviceInfo* pDevInfo)
+    {
+        if (hDeviceHandle == (void*)0)
+        {
+            return -1;
+        }
+        if (pDevInfo == null)
+        {
+            return -9;
+        }
+        return Module1.gq((CMain*)hDeviceHandle, pDevInfo);
+    }
+
+    internal static unsafe int NAHP_Close(void* hDeviceHandle)
+    {
+        if (hDeviceHandle == (void*)0)
+        {
+            return -1;
+        }
+        return Module1.gr((CMain*)hDeviceHandle);
+    }
+
+    internal static unsafe int NAHP_SendCommand(void* hDeviceHandle, tagNAHCommandInfo* pCommandInfo)
+    {
+        // Every exported entry point checks the handle first and returns -1 for null, so -1 always
+        // means a missing handle.
+        if (hDeviceHandle == (void*)0)
+        {
+            return -1;
+        }
+        int result;
+        // The int at offset 4 of the handle is nonzero only while the device is open; a closed
+        // handle gets -5 before the command block is checked, so a null command on a closed device
+        // returns -5, not -11.
+        if (*(int*)((byte*)hDeviceHandle + 4) == 0)
+        {
+            result = -5;
+        }
+        else if (pCommandInfo == null)
+        {
+            result = -11;
+        }
+        else if (*(int*)((byte*)pCommandInfo + 4) != 257)
+        {
+            result = -3;
+        }
+        else
+        {
+            // Only command types 1 and 2 get -18; every other type, like a wrong version, gets -3,
+            // so no command is ever carried out here.
+            switch (*(int*)((byte*)pCommandInfo + 8))
+            {
+                case 1:
+                case 2:
+                    result = -18;
+                    break;
+                default:
+                    result = -3;
+                    break;
+            }
+        }
+        return result;
+    }
+}
