@@ -54,8 +54,10 @@ namespace WG3000_COMM.Core
                     {
                         continue;
                     }
-                    UdpClient listener = new UdpClient(new IPEndPoint(System.Net.IPAddress.Any, controller.Port));
+                    // Mono shares a UDP port between sockets unless told otherwise.
+                    UdpClient listener = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
                     listeners.Add(listener);
+                    listener.Client.Bind(new IPEndPoint(System.Net.IPAddress.Any, controller.Port));
                     new Thread(() => Listen(listener, controller.Port, controllers)) { IsBackground = true }.Start();
                 }
                 return true;
