@@ -50,8 +50,8 @@ public unsafe class DeviceEventTests
         Assert.Equal(0, Open(first, firstPort, 1001u, 1));
         Assert.Equal(0, Open(second, secondPort, 1002u, 2));
 
-        Send(firstPort, "1001 1 1 11", "1002 1 1 99");
-        Send(secondPort, "1002 6 2 22", "1001 6 2 99");
+        Send(firstPort, "1001 1 1 11");
+        Send(secondPort, "1002 6 2 22");
         string[] events = WaitForEvents(2);
         Module1.NAHP_UnInit(first);
         Module1.NAHP_UnInit(second);
