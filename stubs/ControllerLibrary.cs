@@ -47,9 +47,10 @@ namespace WG3000_COMM.Core
         {
             try
             {
+                // Each controller's address is parsed once here, not again for every datagram.
+                List<Tuple<wgMjController, IPAddress>> watched = controllers.ConvertAll(c => Tuple.Create(c, System.Net.IPAddress.Parse(c.IPAddress)));
                 foreach (wgMjController controller in controllers)
                 {
-                    System.Net.IPAddress.Parse(controller.IPAddress);
                     if (listeners.Exists(l => ((IPEndPoint)l.Client.LocalEndPoint).Port == controller.Port))
                     {
                         continue;
@@ -58,7 +59,7 @@ namespace WG3000_COMM.Core
                     UdpClient listener = new UdpClient(AddressFamily.InterNetwork) { ExclusiveAddressUse = true };
                     listeners.Add(listener);
                     listener.Client.Bind(new IPEndPoint(System.Net.IPAddress.Any, controller.Port));
-                    new Thread(() => Listen(listener, controller.Port, controllers)) { IsBackground = true }.Start();
+                    new Thread(() => Listen(listener, controller.Port, watched)) { IsBackground = true }.Start();
                 }
                 return true;
             }
@@ -78,7 +79,7 @@ namespace WG3000_COMM.Core
             listeners.Clear();
         }
 
-        private void Listen(UdpClient listener, int port, List<wgMjController> controllers)
+        private void Listen(UdpClient listener, int port, List<Tuple<wgMjController, IPAddress>> watched)
         {
             try
             {
@@ -89,7 +90,7 @@ namespace WG3000_COMM.Core
                     wgSwipeRecord record = new wgSwipeRecord();
                     if (fields.Length == 4 && uint.TryParse(fields[0], out record.SerialNumber) && int.TryParse(fields[1], out record.Reason)
                         && int.TryParse(fields[2], out record.Door) && uint.TryParse(fields[3], out record.CardNumber)
-                        && controllers.Exists(c => c.SerialNumber == record.SerialNumber && c.Port == port && System.Net.IPAddress.Parse(c.IPAddress).Equals(sender.Address)))
+                        && watched.Exists(w => w.Item1.SerialNumber == record.SerialNumber && w.Item1.Port == port && w.Item2.Equals(sender.Address)))
                     {
                         RecordReceived?.Invoke(record);
                     }
