@@ -12,7 +12,7 @@ internal partial class Module1
     /// service into the handle block at 2168, the wait event and the event thread. An open device
     /// returns 0 at once; a watching that cannot start (bad address, port in use) returns -7.
     /// </summary>
-    internal static unsafe int gq(CMain* t, tagNAHPDeviceInfo* pDevInfo)
+    internal static unsafe int OpenMain(CMain* t, tagNAHPDeviceInfo* pDevInfo)
     {
         CAutoLock autoLock;
         Module1.EnterLock(&autoLock, (CCritSec*)((byte*)t + 8));
@@ -31,15 +31,15 @@ internal partial class Module1
             }
             // The controller goes into the map once its watching has started, so a failed open
             // leaves the map as it was.
-            std.j* map = (std.j*)((byte*)t + 32);
+            std.map* map = (std.map*)((byte*)t + 32);
             wgMjController controller = new wgMjController(pDevInfo->dwSerialNo, new string(pDevInfo->szIP), pDevInfo->nPort);
             List<wgMjController> controllers = new List<wgMjController>();
-            std.j.iterator it;
-            std.j.iterator end;
+            std.map.iterator it;
+            std.map.iterator end;
             Module1.GetHeadIterator(map, &end);
-            for (Module1.GetBeginIterator(map, &it); !Module1.IteratorEquals((std.j.const_iterator*)&it, (std.j.const_iterator*)&end); Module1.IteratorNext(&it))
+            for (Module1.GetBeginIterator(map, &it); !Module1.IteratorEquals((std.map.const_iterator*)&it, (std.map.const_iterator*)&end); Module1.IteratorNext(&it))
             {
-                controllers.Add(Module1.GetController((s*)((byte*)Module1.IteratorNode((std.j.const_iterator*)&it) + 16)));
+                controllers.Add(Module1.GetController((ControllerRoot*)((byte*)Module1.IteratorNode((std.map.const_iterator*)&it) + 16)));
             }
             if (!controllers.Exists(c => c.SerialNumber == controller.SerialNumber))
             {
@@ -51,7 +51,7 @@ internal partial class Module1
             {
                 return -7;
             }
-            std.u value;
+            std.pair value;
             *(uint*)&value = pDevInfo->dwSerialNo;
             IntPtr intPtr = (IntPtr)GCHandle.Alloc(controller);
             *(int*)((byte*)&value + 4) = intPtr.ToInt32();
@@ -96,9 +96,9 @@ internal partial class Module1
     /// mapped and, when its reason gives an event, reported to the host; one of another device goes
     /// back on the queue.
     /// </summary>
-    internal static unsafe void gw(CMain* t, int* bRun, void* hWait)
+    internal static unsafe void RunEventLoop(CMain* t, int* bRun, void* hWait)
     {
-        std.j* map = (std.j*)((byte*)t + 32);
+        std.map* map = (std.map*)((byte*)t + 32);
         Queue queue = (Queue)((GCHandle)new IntPtr(*(int*)g_pQueue)).Target;
         while (*bRun != 0)
         {
@@ -112,10 +112,10 @@ internal partial class Module1
             foreach (wgSwipeRecord record in records)
             {
                 uint serialNo = record.SerialNumber;
-                std.j.iterator it;
-                std.j.iterator end;
+                std.map.iterator it;
+                std.map.iterator end;
                 Module1.FindKey(map, &it, &serialNo);
-                if (Module1.IteratorEquals((std.j.const_iterator*)&it, (std.j.const_iterator*)Module1.GetHeadIterator(map, &end)))
+                if (Module1.IteratorEquals((std.map.const_iterator*)&it, (std.map.const_iterator*)Module1.GetHeadIterator(map, &end)))
                 {
                     lock (queue)
                     {
@@ -139,7 +139,7 @@ internal partial class Module1
     /// Closes the device: stops the event thread, then the watching service, closes the wait
     /// event and clears the open flag. A closed device returns -5.
     /// </summary>
-    internal static unsafe int gr(CMain* t)
+    internal static unsafe int CloseMain(CMain* t)
     {
         CAutoLock autoLock;
         Module1.EnterLock(&autoLock, (CCritSec*)((byte*)t + 8));
@@ -154,7 +154,7 @@ internal partial class Module1
             GCHandle threadHandle = (GCHandle)new IntPtr(*(int*)((byte*)t + 48));
             ((Thread)threadHandle.Target).Join();
             threadHandle.Free();
-            p* watching = (p*)(*(int*)((byte*)t + 2168));
+            WatchingServiceRoot* watching = (WatchingServiceRoot*)(*(int*)((byte*)t + 2168));
             Module1.GetWatchingService(watching).StopWatch();
             GCHandle watchingHandle = (GCHandle)new IntPtr(*(int*)watching);
             watchingHandle.Target = null;

@@ -5,19 +5,19 @@ using System.Threading;
 internal partial class Module1
 {
     // Static variables of the module's load and unload
-    internal static int bh;
+    internal static int loadCount;
 
-    internal static bool be;
+    internal static bool processInitialized;
 
-    internal static bool bg;
+    internal static bool nativeInitialized;
 
-    internal static bool bk;
+    internal static bool nativeStartedHere;
 
-    internal static unsafe void** bs;
+    internal static unsafe void** __onexitbegin_m;
 
-    internal static unsafe void** br;
+    internal static unsafe void** __onexitend_m;
 
-    internal static uint bq;
+    internal static uint __exit_list_size;
 
     internal static uint __native_dllmain_reason = uint.MaxValue;
 
@@ -33,7 +33,7 @@ internal partial class Module1
     /// </summary>
     static unsafe Module1()
     {
-        b.LanguageSupport languageSupport;
+        CrtImplementationDetails.LanguageSupport languageSupport;
         Module1.ConstructSupport(&languageSupport);
         try
         {
@@ -50,76 +50,76 @@ internal partial class Module1
     /// part, the per-process part, the per-app-domain part, then the unload events. Each part sets
     /// its message first, so a failure is reported with the part it happened in.
     /// </summary>
-    internal static unsafe void et(b.LanguageSupport* t)
+    internal static unsafe void InitializeModuleParts(CrtImplementationDetails.LanguageSupport* t)
     {
         if (Module1.NeedsCleanup())
         {
             Module1.InitializeDefaultDomain(t);
         }
-        if (Module1.ed())
+        if (Module1.HasNativePart())
         {
-            Module1.SetMessage((c*)t, "The C++ module failed to load during native initialization.\n");
-            nativeState = b.Progress.State.Started;
+            Module1.SetMessage((MessageRoot*)t, "The C++ module failed to load during native initialization.\n");
+            nativeState = CrtImplementationDetails.Progress.State.Started;
             if (!Module1.CanInitialize())
             {
                 throw new InvalidOperationException("The native part of the module can't be initialized under the loader lock.");
             }
             __native_startup_state = __enative_startup_state.__initialized;
-            bk = true;
-            bg = true;
-            nativeState = b.Progress.State.Finished;
+            nativeStartedHere = true;
+            nativeInitialized = true;
+            nativeState = CrtImplementationDetails.Progress.State.Finished;
         }
-        if (Module1.ec())
+        if (Module1.HasProcessPart())
         {
-            Module1.SetMessage((c*)t, "The C++ module failed to load during process initialization.\n");
-            processState = b.Progress.State.Started;
+            Module1.SetMessage((MessageRoot*)t, "The C++ module failed to load during process initialization.\n");
+            processState = CrtImplementationDetails.Progress.State.Started;
             Module1._initatexit_m();
-            be = true;
-            processState = b.Progress.State.Finished;
+            processInitialized = true;
+            processState = CrtImplementationDetails.Progress.State.Finished;
         }
-        Module1.SetMessage((c*)t, "The C++ module failed to load during appdomain initialization.\n");
-        appDomainState = b.Progress.State.Started;
+        Module1.SetMessage((MessageRoot*)t, "The C++ module failed to load during appdomain initialization.\n");
+        appDomainState = CrtImplementationDetails.Progress.State.Started;
         Module1._initatexit_app_domain();
         Module1.RegisterExitHandler();
         appDomainReady = true;
-        appDomainState = b.Progress.State.Finished;
+        appDomainState = CrtImplementationDetails.Progress.State.Finished;
         isInitialized = 1;
         Module1.RegisterUnloadEvents(t);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ec()
+    internal static bool HasProcessPart()
     {
         return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ed()
+    internal static bool HasNativePart()
     {
         return true;
     }
 
     // Mono gives this process one domain, so the default domain's work runs here directly.
-    internal static unsafe void ef()
+    internal static unsafe void KeepDefaultDomainAlive()
     {
         Module1.KeepAliveCallback((void*)0);
     }
 
-    internal static unsafe void ew()
+    internal static unsafe void CleanupDefaultDomain()
     {
-        if (be || bg)
+        if (processInitialized || nativeInitialized)
         {
             Module1.UninitializeDefaultDomain((void*)0);
         }
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool fi()
+    internal static bool ExitListLockExists()
     {
         return exitListLock != null;
     }
 
-    internal static void fh()
+    internal static void CreateExitListLock()
     {
         Interlocked.CompareExchange(ref exitListLock, new object(), null);
     }
@@ -152,7 +152,7 @@ internal partial class Module1
 
     internal static unsafe void _exit_callback()
     {
-        Module1.RunExitList(ref bs, ref br);
+        Module1.RunExitList(ref __onexitbegin_m, ref __onexitend_m);
     }
 
     /// <summary>
@@ -176,9 +176,9 @@ internal partial class Module1
     /// <summary>
     /// At unload, releases the shared queue block and its handle when no NAHP_UnInit did.
     /// </summary>
-    internal static unsafe void fk()
+    internal static unsafe void ReleaseQueueAtExit()
     {
-        q* p0 = g_pQueue;
+        QueueRoot* p0 = g_pQueue;
         if (p0 != null)
         {
             IntPtr intPtr = new IntPtr(*(int*)p0);
@@ -186,7 +186,7 @@ internal partial class Module1
             gcHandle.Free();
             *(int*)p0 = 0;
             Module1.delete(p0);
-            g_pQueue = (q*)0;
+            g_pQueue = (QueueRoot*)0;
             g_bQueue = 0;
         }
     }

@@ -25,28 +25,28 @@ internal partial class Module1
     internal static int isUninitialized;
 
     [FixedAddressValueType]
-    internal static b.Progress.State vtablesState;
+    internal static CrtImplementationDetails.Progress.State vtablesState;
 
     [FixedAddressValueType]
     internal static bool appDomainReady;
 
     [FixedAddressValueType]
-    internal static b.Progress.State nativeState;
+    internal static CrtImplementationDetails.Progress.State nativeState;
 
     [FixedAddressValueType]
     internal static int isInitialized;
 
     [FixedAddressValueType]
-    internal static b.Progress.State processState;
+    internal static CrtImplementationDetails.Progress.State processState;
 
     [FixedAddressValueType]
-    internal static b.Progress.State appDomainState;
+    internal static CrtImplementationDetails.Progress.State appDomainState;
 
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType]
-    internal static b.g domainHandle;
+    internal static CrtImplementationDetails.DomainHandleRoot domainHandle;
 
     // The exit lists hold function pointers as void*: Mono 6.8 fails to load a class that names a
     // pointer to a function pointer type.
@@ -110,22 +110,22 @@ internal partial class Module1
     [DllImport("msvcp90.dll", EntryPoint = "??0?$basic_string@DU?$char_traits@D@std@@V?$allocator@D@2@@std@@QAE@ABV01@@Z", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe std.n* ConstructString(std.n* p0, std.n* p1);
+    public static extern unsafe std.basic_string* ConstructString(std.basic_string* p0, std.basic_string* p1);
 
     [DllImport("msvcp90.dll", EntryPoint = "??1?$basic_string@DU?$char_traits@D@std@@V?$allocator@D@2@@std@@QAE@XZ", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void DestroyString(std.n* p0);
+    public static extern unsafe void DestroyString(std.basic_string* p0);
 
     [DllImport("msvcp90.dll", EntryPoint = "?c_str@?$basic_string@DU?$char_traits@D@std@@V?$allocator@D@2@@std@@QBEPBDXZ", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* StringChars(std.n* p0);
+    public static extern unsafe sbyte* StringChars(std.basic_string* p0);
 
     [DllImport("msvcp90.dll", EntryPoint = "??0?$basic_string@DU?$char_traits@D@std@@V?$allocator@D@2@@std@@QAE@PBD@Z", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe std.n* ConstructString(std.n* p0, sbyte* p1);
+    public static extern unsafe std.basic_string* ConstructString(std.basic_string* p0, sbyte* p1);
 
     [DllImport("msvcr90.dll", EntryPoint = "__CxxUnregisterExceptionObject", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -290,7 +290,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsCleanup()
     {
-        return ec() && !be || ed() && !bg && __native_startup_state == 0;
+        return HasProcessPart() && !processInitialized || HasNativePart() && !nativeInitialized && __native_startup_state == 0;
     }
 
     internal static void ResetInitialized()
@@ -310,34 +310,34 @@ internal partial class Module1
 
     internal static void ResetProcessState()
     {
-        Module1.processState = (b.Progress.State)(0);
+        Module1.processState = (CrtImplementationDetails.Progress.State)(0);
     }
 
     internal static void ResetNativeState()
     {
-        Module1.nativeState = (b.Progress.State)(0);
+        Module1.nativeState = (CrtImplementationDetails.Progress.State)(0);
     }
 
     internal static void ResetAppDomainState()
     {
-        Module1.appDomainState = (b.Progress.State)(0);
+        Module1.appDomainState = (CrtImplementationDetails.Progress.State)(0);
     }
 
     internal static void ResetVtablesState()
     {
-        Module1.vtablesState = (b.Progress.State)(0);
+        Module1.vtablesState = (CrtImplementationDetails.Progress.State)(0);
     }
 
-    internal static unsafe void InitializeDefaultDomain(b.LanguageSupport* t)
+    internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* t)
     {
-        Module1.SetMessage((c*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        Module1.ef();
+        Module1.SetMessage((MessageRoot*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        Module1.KeepDefaultDomainAlive();
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void RegisterUnloadEvents(b.LanguageSupport* t)
+    internal static unsafe void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* t)
     {
-        Module1.SetMessage((c*)t, "The C++ module failed to load during registration for the unload events.\n");
+        Module1.SetMessage((MessageRoot*)t, "The C++ module failed to load during registration for the unload events.\n");
         Module1.RegisterUninitializer(OnDomainUnload);
     }
 
@@ -347,20 +347,20 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// _cexit runs only if bk is set, and the startup state is reset with it so a later load can
-    /// start over.
+    /// _cexit runs only if nativeStartedHere is set, and the startup state is reset with it so a later
+    /// load can start over.
     /// </summary>
     internal static unsafe int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        be = false;
-        if (bk)
+        processInitialized = false;
+        if (nativeStartedHere)
         {
             _cexit();
             __native_startup_state = (__enative_startup_state)(0);
-            bk = false;
+            nativeStartedHere = false;
         }
-        bg = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -372,31 +372,31 @@ internal partial class Module1
         // once, and only after initialisation completed.
         if (isInitialized != 0 && System.Threading.Interlocked.Exchange(ref isUninitialized, 1) == 0)
         {
-            bool v = System.Threading.Interlocked.Decrement(ref bh) == 0;
+            bool v = System.Threading.Interlocked.Decrement(ref loadCount) == 0;
             _app_exit_callback();
             if (v)
             {
-                ew();
+                CleanupDefaultDomain();
             }
         }
     }
 
     /// <summary>
     /// Drops the count and runs the exit callbacks; the last remover (count reaching zero) also
-    /// runs ew. Any failure here is raised together with the original load error rather than hiding
-    /// it.
+    /// runs CleanupDefaultDomain. Any failure here is raised together with the original load error
+    /// rather than hiding it.
     /// </summary>
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static unsafe void CleanupAfterFailure(b.LanguageSupport* t, Exception innerException)
+    internal static unsafe void CleanupAfterFailure(CrtImplementationDetails.LanguageSupport* t, Exception innerException)
     {
         try
         {
-            bool v = System.Threading.Interlocked.Decrement(ref bh) == 0;
+            bool v = System.Threading.Interlocked.Decrement(ref loadCount) == 0;
             RunAppExitCallback();
             if (v)
             {
-                ew();
+                CleanupDefaultDomain();
             }
         }
         catch (Exception ex2)
@@ -412,28 +412,28 @@ internal partial class Module1
 
     /// <summary>
     /// The first SetMessage text is what ThrowLoadError reports if initialisation fails. The empty
-    /// try with work in finally makes sure the increment of bh and setting the flag cannot be split
-    /// by an asynchronous abort, so cleanup runs only when the count really went up.
+    /// try with work in finally makes sure the increment of loadCount and setting the flag cannot be
+    /// split by an asynchronous abort, so cleanup runs only when the count really went up.
     /// </summary>
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static unsafe void InitializeModule(b.LanguageSupport* t)
+    internal static unsafe void InitializeModule(CrtImplementationDetails.LanguageSupport* t)
     {
         bool flag = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            Module1.SetMessage((c*)t, "The C++ module failed to load.\n");
+            Module1.SetMessage((MessageRoot*)t, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref bh);
+                System.Threading.Interlocked.Increment(ref loadCount);
                 flag = true;
             }
-            Module1.et(t);
+            Module1.InitializeModuleParts(t);
         }
         catch (Exception ex2)
         {
@@ -443,7 +443,7 @@ internal partial class Module1
             {
                 Module1.CleanupAfterFailure(t, ex2);
             }
-            Module1.ThrowLoadError(GetMessage((c*)t), ex2);
+            Module1.ThrowLoadError(GetMessage((MessageRoot*)t), ex2);
         }
         catch
         {
@@ -451,19 +451,19 @@ internal partial class Module1
             {
                 Module1.CleanupAfterFailure(t, null);
             }
-            Module1.ThrowLoadError(GetMessage((c*)t), null);
+            Module1.ThrowLoadError(GetMessage((MessageRoot*)t), null);
         }
     }
 
-    internal static unsafe b.LanguageSupport* ConstructSupport(b.LanguageSupport* t)
+    internal static unsafe CrtImplementationDetails.LanguageSupport* ConstructSupport(CrtImplementationDetails.LanguageSupport* t)
     {
-        Module1.AllocMessageHandle((c*)t);
+        Module1.AllocMessageHandle((MessageRoot*)t);
         return t;
     }
 
-    internal static unsafe void DestroySupport(b.LanguageSupport* t)
+    internal static unsafe void DestroySupport(CrtImplementationDetails.LanguageSupport* t)
     {
-        Module1.FreeMessageHandle((c*)t);
+        Module1.FreeMessageHandle((MessageRoot*)t);
     }
 
     /// <summary>
@@ -472,7 +472,7 @@ internal partial class Module1
     /// FreeMessageHandle zeroes the slot so a stale handle is not reused.
     /// </summary>
     [DebuggerStepThrough]
-    internal static unsafe c* AllocMessageHandle(c* t)
+    internal static unsafe MessageRoot* AllocMessageHandle(MessageRoot* t)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(int*)t = intPtr.ToInt32();
@@ -480,7 +480,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeMessageHandle(c* t)
+    internal static unsafe void FreeMessageHandle(MessageRoot* t)
     {
         IntPtr intPtr = new IntPtr(*(int*)t);
         GCHandle gcHandle = (GCHandle)intPtr;
@@ -489,7 +489,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe c* SetMessage(c* t, string message)
+    internal static unsafe MessageRoot* SetMessage(MessageRoot* t, string message)
     {
         IntPtr intPtr = new IntPtr(*(int*)t);
         GCHandle gcHandle = (GCHandle)intPtr;
@@ -497,7 +497,7 @@ internal partial class Module1
         return t;
     }
 
-    internal static unsafe string GetMessage(c* t)
+    internal static unsafe string GetMessage(MessageRoot* t)
     {
         IntPtr intPtr = new IntPtr(*(int*)t);
         GCHandle gcHandle = (GCHandle)intPtr;
@@ -506,18 +506,18 @@ internal partial class Module1
 
     internal static unsafe void RegisterExitHandler()
     {
-        _atexit_m_appdomain((delegate*<void>)(&fk));
+        _atexit_m_appdomain((delegate*<void>)(&ReleaseQueueAtExit));
     }
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool EnsureReady()
     {
-        if (!fi())
+        if (!ExitListLockExists())
         {
-            fh();
+            CreateExitListLock();
         }
-        return fi();
+        return ExitListLockExists();
     }
 
     /// <summary>
@@ -533,9 +533,9 @@ internal partial class Module1
         if (EnsureReady() == flag)
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            bs = (void**)intPtr.ToPointer();
-            br = bs;
-            bq = 32u;
+            __onexitbegin_m = (void**)intPtr.ToPointer();
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;
@@ -560,7 +560,7 @@ internal partial class Module1
     /// from 0.
     /// </summary>
     [DebuggerStepThrough]
-    internal static unsafe ValueType GetDomainHandle(b.g* t)
+    internal static unsafe ValueType GetDomainHandle(CrtImplementationDetails.DomainHandleRoot* t)
     {
         uint num = (uint)(*(int*)t);
         if (num != 0)
@@ -574,7 +574,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetThisModuleHandle()
     {
-        return typeof(b.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     /// <summary>
@@ -610,7 +610,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe sbyte* GetErrorText(std.logic_error* t)
     {
-        return Module1.StringChars((std.n*)((byte*)t + 12));
+        return Module1.StringChars((std.basic_string*)((byte*)t + 12));
     }
 
     /// <summary>
@@ -619,9 +619,9 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void CreateQueue()
     {
-        q* pPtr = (q*)Module1.@new(4u);
+        QueueRoot* pPtr = (QueueRoot*)Module1.@new(4u);
         bool flag = false;
-        q* result;
+        QueueRoot* result;
         try
         {
             if (pPtr != null)
@@ -632,7 +632,7 @@ internal partial class Module1
             }
             else
             {
-                result = (q*)0;
+                result = (QueueRoot*)0;
             }
             flag = true;
         }
@@ -656,9 +656,9 @@ internal partial class Module1
         {
             return 0;
         }
-        p* pPtr = (p*)Module1.@new(4u);
+        WatchingServiceRoot* pPtr = (WatchingServiceRoot*)Module1.@new(4u);
         bool flag = false;
-        p* ptr;
+        WatchingServiceRoot* ptr;
         try
         {
             if (pPtr != null)
@@ -669,7 +669,7 @@ internal partial class Module1
             }
             else
             {
-                ptr = (p*)0;
+                ptr = (WatchingServiceRoot*)0;
             }
             flag = true;
         }
@@ -693,11 +693,11 @@ internal partial class Module1
     {
         if (*(int*)((byte*)t + 4) != 0)
         {
-            gr(t);
+            CloseMain(t);
         }
-        p* p0;
-        q* p1;
-        p* ptr = (p*)(*(int*)((byte*)t + 2168));
+        WatchingServiceRoot* p0;
+        QueueRoot* p1;
+        WatchingServiceRoot* ptr = (WatchingServiceRoot*)(*(int*)((byte*)t + 2168));
         if (ptr != null)
         {
             p0 = ptr;
@@ -719,7 +719,7 @@ internal partial class Module1
             gcHandle.Free();
             *(int*)p1 = 0;
             Module1.delete(g_pQueue);
-            g_pQueue = (q*)0;
+            g_pQueue = (QueueRoot*)0;
             g_bQueue = 0;
         }
         return 0;
@@ -729,7 +729,7 @@ internal partial class Module1
     {
         if (pUserContext != null)
         {
-            gw((CMain*)pUserContext, bRun, hWait);
+            RunEventLoop((CMain*)pUserContext, bRun, hWait);
         }
         return;
     }
@@ -920,21 +920,21 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe std.j.iterator* GetHeadIterator(std.j* t, std.j.iterator* result)
+    internal static unsafe std.map.iterator* GetHeadIterator(std.map* t, std.map.iterator* result)
     {
         *(int*)((byte*)result + 4) = *(int*)((byte*)t + 4);
         *(int*)result = (int)t;
         return result;
     }
 
-    internal static unsafe WG3000_COMM.Core.wgWatchingService GetWatchingService(p* t)
+    internal static unsafe WG3000_COMM.Core.wgWatchingService GetWatchingService(WatchingServiceRoot* t)
     {
         IntPtr intPtr = new IntPtr(*(int*)t);
         GCHandle gcHandle = (GCHandle)intPtr;
         return (WG3000_COMM.Core.wgWatchingService)gcHandle.Target;
     }
 
-    internal static unsafe WG3000_COMM.Core.wgMjController GetController(s* t)
+    internal static unsafe WG3000_COMM.Core.wgMjController GetController(ControllerRoot* t)
     {
         IntPtr intPtr = new IntPtr(*(int*)t);
         GCHandle gcHandle = (GCHandle)intPtr;
@@ -945,19 +945,19 @@ internal partial class Module1
     /// Node layout: left, parent and right pointers at offsets 0, 4 and 8, key at 12, color at 24
     /// and the nil flag at 25. The accessors below must stay in step with this layout.
     /// </summary>
-    internal static unsafe uint* NodeKey(std.v._Node* t)
+    internal static unsafe uint* NodeKey(std._Tree_nod._Node* t)
     {
         return (uint*)((byte*)t + 12);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool KeyLess(std.m* t, uint* _Left, uint* _Right)
+    internal static unsafe bool KeyLess(std.less* t, uint* _Left, uint* _Right)
     {
         return (uint)(*(int*)_Left) < (uint)(*(int*)_Right);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IteratorEquals(std.j.const_iterator* t, std.j.const_iterator* _Right)
+    internal static unsafe bool IteratorEquals(std.map.const_iterator* t, std.map.const_iterator* _Right)
     {
         // Comparing iterators from different containers, or one with no container, is reported as
         // an invalid parameter before the node pointers are compared.
@@ -969,70 +969,70 @@ internal partial class Module1
         return (byte)(((*(int*)((byte*)t + 4) == *(int*)((byte*)_Right + 4)) ? 1u : 0u)) != 0;
     }
 
-    internal static unsafe std.v._Node* IteratorNode(std.j.const_iterator* t)
+    internal static unsafe std._Tree_nod._Node* IteratorNode(std.map.const_iterator* t)
     {
-        return (std.v._Node*)(*(int*)((byte*)t + 4));
+        return (std._Tree_nod._Node*)(*(int*)((byte*)t + 4));
     }
 
-    internal static unsafe sbyte* NodeIsNil(std.v._Node* t)
+    internal static unsafe sbyte* NodeIsNil(std._Tree_nod._Node* t)
     {
         return (sbyte*)((byte*)t + 25);
     }
 
-    internal static unsafe std.v._Node** NodeLeft(std.v._Node* t)
+    internal static unsafe std._Tree_nod._Node** NodeLeft(std._Tree_nod._Node* t)
     {
-        return (std.v._Node**)t;
+        return (std._Tree_nod._Node**)t;
     }
 
-    internal static unsafe std.v._Node** NodeParent(std.v._Node* t)
+    internal static unsafe std._Tree_nod._Node** NodeParent(std._Tree_nod._Node* t)
     {
-        return (std.v._Node**)((byte*)t + 4);
+        return (std._Tree_nod._Node**)((byte*)t + 4);
     }
 
-    internal static unsafe std.v._Node** NodeRight(std.v._Node* t)
+    internal static unsafe std._Tree_nod._Node** NodeRight(std._Tree_nod._Node* t)
     {
-        return (std.v._Node**)((byte*)t + 8);
+        return (std._Tree_nod._Node**)((byte*)t + 8);
     }
 
     /// <summary>
     /// The head node pointer sits at offset 4 of the container; the head's parent slot holds the
     /// root and its right slot holds the rightmost node.
     /// </summary>
-    internal static unsafe std.v._Node** RightmostNode(std.j* t)
+    internal static unsafe std._Tree_nod._Node** RightmostNode(std.map* t)
     {
-        return (std.v._Node**)(*(int*)((byte*)t + 4) + 8);
+        return (std._Tree_nod._Node**)(*(int*)((byte*)t + 4) + 8);
     }
 
-    internal static unsafe uint* KeyOfValue(std.u* _Val)
+    internal static unsafe uint* KeyOfValue(std.pair* _Val)
     {
         return (uint*)_Val;
     }
 
-    internal static unsafe void DeallocateNode(std.x* t, std.v._Node* _Ptr, uint count)
+    internal static unsafe void DeallocateNode(std.allocator* t, std._Tree_nod._Node* _Ptr, uint count)
     {
         Module1.delete(_Ptr);
     }
 
-    internal static unsafe std.j.iterator* IteratorPrevious(std.j.iterator* t)
+    internal static unsafe std.map.iterator* IteratorPrevious(std.map.iterator* t)
     {
-        Module1.ii((std.j.const_iterator*)t);
+        Module1.IteratorDecrement((std.map.const_iterator*)t);
         return t;
     }
 
-    internal static unsafe std.j.iterator* IteratorNext(std.j.iterator* t)
+    internal static unsafe std.map.iterator* IteratorNext(std.map.iterator* t)
     {
-        Module1.ih((std.j.const_iterator*)t);
+        Module1.IteratorIncrement((std.map.const_iterator*)t);
         return t;
     }
 
-    internal static unsafe sbyte* NodeColor(std.v._Node* t)
+    internal static unsafe sbyte* NodeColor(std._Tree_nod._Node* t)
     {
         return (sbyte*)((byte*)t + 24);
     }
 
-    internal static unsafe std.v._Node** RootNode(std.j* t)
+    internal static unsafe std._Tree_nod._Node** RootNode(std.map* t)
     {
-        return (std.v._Node**)(*(int*)((byte*)t + 4) + 4);
+        return (std._Tree_nod._Node**)(*(int*)((byte*)t + 4) + 4);
     }
 
     /// <summary>
@@ -1040,17 +1040,17 @@ internal partial class Module1
     /// recursion depth follows right links only. The byte at offset 25 marks the sentinel nil node,
     /// which is never freed.
     /// </summary>
-    internal static unsafe void EraseSubtree(std.j* t, std.v._Node* _Rootnode)
+    internal static unsafe void EraseSubtree(std.map* t, std._Tree_nod._Node* _Rootnode)
     {
-        std.v._Node* node;
-        std.v._Node* next;
+        std._Tree_nod._Node* node;
+        std._Tree_nod._Node* next;
         if (*(sbyte*)((byte*)_Rootnode + 25) == 0)
         {
             node = _Rootnode;
             do
             {
-                Module1.EraseSubtree(t, (std.v._Node*)(*(int*)((byte*)node + 8)));
-                next = (std.v._Node*)(*(int*)node);
+                Module1.EraseSubtree(t, (std._Tree_nod._Node*)(*(int*)((byte*)node + 8)));
+                next = (std._Tree_nod._Node*)(*(int*)node);
                 Module1.delete(_Rootnode);
                 _Rootnode = next;
                 node = next;
@@ -1073,7 +1073,7 @@ internal partial class Module1
         {
             if (ptr != null)
             {
-                pMain = (CMain*)Module1.gm(ptr);
+                pMain = (CMain*)Module1.ConstructMain(ptr);
             }
             else
             {
@@ -1109,7 +1109,7 @@ internal partial class Module1
             return -1;
         }
         Module1.UninitMain((CMain*)hDeviceHandle);
-        Module1.gn((CMain*)hDeviceHandle);
+        Module1.DestroyMain((CMain*)hDeviceHandle);
         Module1.delete(hDeviceHandle);
         return 0;
     }
@@ -1124,7 +1124,7 @@ internal partial class Module1
         {
             return -9;
         }
-        return Module1.gq((CMain*)hDeviceHandle, pDevInfo);
+        return Module1.OpenMain((CMain*)hDeviceHandle, pDevInfo);
     }
 
     internal static unsafe int NAHP_Close(void* hDeviceHandle)
@@ -1133,7 +1133,7 @@ internal partial class Module1
         {
             return -1;
         }
-        return Module1.gr((CMain*)hDeviceHandle);
+        return Module1.CloseMain((CMain*)hDeviceHandle);
     }
 
     internal static unsafe int NAHP_SendCommand(void* hDeviceHandle, tagNAHCommandInfo* pCommandInfo)

@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
 
-// Native types of the module, in the decompiled style: opaque blocks with their 32-bit sizes,
-// reached by offset from Module1. Only the host's own structs have named fields.
-namespace b
+// Native types of the module: opaque blocks with their 32-bit sizes, reached by offset from
+// Module1. Only the host's own structs have named fields.
+namespace CrtImplementationDetails
 {
     internal class Progress
     {
@@ -15,7 +15,7 @@ namespace b
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct g
+    internal struct DomainHandleRoot
     {
     }
 
@@ -32,7 +32,7 @@ namespace b
 namespace std
 {
     [StructLayout(LayoutKind.Sequential, Size = 28)]
-    internal struct n
+    internal struct basic_string
     {
     }
 
@@ -47,7 +47,7 @@ namespace std
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct j
+    internal struct map
     {
         [StructLayout(LayoutKind.Sequential, Size = 8)]
         internal struct iterator
@@ -61,7 +61,7 @@ namespace std
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct v
+    internal struct _Tree_nod
     {
         [StructLayout(LayoutKind.Sequential, Size = 28)]
         internal struct _Node
@@ -70,38 +70,38 @@ namespace std
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct m
+    internal struct less
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct u
+    internal struct pair
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct x
+    internal struct allocator
     {
     }
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct c
+internal struct MessageRoot
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct p
+internal struct WatchingServiceRoot
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct q
+internal struct QueueRoot
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct s
+internal struct ControllerRoot
 {
 }
 

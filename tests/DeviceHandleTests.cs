@@ -35,11 +35,11 @@ public unsafe class DeviceHandleTests
     public void TheMapKeepsUniqueKeysInOrder()
     {
         void* device = Module1.NAHP_Init();
-        std.j* map = (std.j*)((byte*)device + 32);
+        std.map* map = (std.map*)((byte*)device + 32);
         foreach (uint key in new uint[] { 50, 20, 80, 10, 30, 70, 90, 30 })
         {
             GCHandle handle = GCHandle.Alloc("value " + key + (Find(map, key) == null ? "" : " again"));
-            std.u value;
+            std.pair value;
             *(uint*)&value = key;
             *(int*)((byte*)&value + 4) = ((System.IntPtr)handle).ToInt32();
             if (Module1.InsertUnique(map, &value) == 0)
@@ -48,18 +48,18 @@ public unsafe class DeviceHandleTests
             }
         }
 
-        std.j.iterator it;
-        std.j.iterator end;
+        std.map.iterator it;
+        std.map.iterator end;
         Module1.GetHeadIterator(map, &end);
         List<uint> forward = new List<uint>();
-        for (Module1.GetBeginIterator(map, &it); !Module1.IteratorEquals((std.j.const_iterator*)&it, (std.j.const_iterator*)&end); Module1.IteratorNext(&it))
+        for (Module1.GetBeginIterator(map, &it); !Module1.IteratorEquals((std.map.const_iterator*)&it, (std.map.const_iterator*)&end); Module1.IteratorNext(&it))
         {
-            forward.Add(*Module1.NodeKey(Module1.IteratorNode((std.j.const_iterator*)&it)));
+            forward.Add(*Module1.NodeKey(Module1.IteratorNode((std.map.const_iterator*)&it)));
         }
         List<uint> backward = new List<uint>();
         for (Module1.GetHeadIterator(map, &it); backward.Count < 7; )
         {
-            backward.Add(*Module1.NodeKey(Module1.IteratorNode((std.j.const_iterator*)Module1.IteratorPrevious(&it))));
+            backward.Add(*Module1.NodeKey(Module1.IteratorNode((std.map.const_iterator*)Module1.IteratorPrevious(&it))));
         }
         Assert.Equal(new uint[] { 10, 20, 30, 50, 70, 80, 90 }, forward);
         Assert.Equal(new uint[] { 90, 80, 70, 50, 30, 20, 10 }, backward);
@@ -70,12 +70,12 @@ public unsafe class DeviceHandleTests
     }
 
     /// <summary>The value of the node with the key, or null at the end.</summary>
-    private static int* Find(std.j* map, uint key)
+    private static int* Find(std.map* map, uint key)
     {
-        std.j.iterator it;
-        std.j.iterator end;
+        std.map.iterator it;
+        std.map.iterator end;
         Module1.FindKey(map, &it, &key);
         Module1.GetHeadIterator(map, &end);
-        return Module1.IteratorEquals((std.j.const_iterator*)&it, (std.j.const_iterator*)&end) ? null : (int*)((byte*)Module1.IteratorNode((std.j.const_iterator*)&it) + 16);
+        return Module1.IteratorEquals((std.map.const_iterator*)&it, (std.map.const_iterator*)&end) ? null : (int*)((byte*)Module1.IteratorNode((std.map.const_iterator*)&it) + 16);
     }
 }

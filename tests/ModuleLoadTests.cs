@@ -13,10 +13,10 @@ public unsafe class ModuleLoadTests
 
         Assert.Equal(1, Module1.isInitialized);
         Assert.Equal(__enative_startup_state.__initialized, Module1.__native_startup_state);
-        Assert.True(Module1.be && Module1.bg && Module1.appDomainReady);
-        Assert.True(Module1.bs != null && Module1.br == Module1.bs);
+        Assert.True(Module1.processInitialized && Module1.nativeInitialized && Module1.appDomainReady);
+        Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitend_m == Module1.__onexitbegin_m);
         Assert.Equal(1, Module1.__onexitend_app_domain - Module1.__onexitbegin_app_domain);
-        Assert.True(*Module1.__onexitbegin_app_domain == (void*)(delegate*<void>)&Module1.fk);
+        Assert.True(*Module1.__onexitbegin_app_domain == (void*)(delegate*<void>)&Module1.ReleaseQueueAtExit);
     }
 
     [Fact]
@@ -30,7 +30,7 @@ public unsafe class ModuleLoadTests
             AppDomain.CurrentDomain.DomainUnload += (source, arguments) =>
             {
                 Module1.OnDomainUnload(source, arguments);
-                Recorder.Current.Record($"queue {(Module1.g_pQueue == null ? "freed" : "kept")}, process list {(Module1.bs == null ? "run" : "kept")}, native {Module1.__native_startup_state}, loads {Module1.bh}");
+                Recorder.Current.Record($"queue {(Module1.g_pQueue == null ? "freed" : "kept")}, process list {(Module1.__onexitbegin_m == null ? "run" : "kept")}, native {Module1.__native_startup_state}, loads {Module1.loadCount}");
             };
         });
 
@@ -44,7 +44,7 @@ public unsafe class ModuleLoadTests
         {
             Module1.NAHP_Init();
             Module1.__native_dllmain_reason = 1;
-            b.LanguageSupport languageSupport;
+            CrtImplementationDetails.LanguageSupport languageSupport;
             Module1.ConstructSupport(&languageSupport);
             try
             {
@@ -54,7 +54,7 @@ public unsafe class ModuleLoadTests
             {
                 Recorder.Current.Record(error.Message + error.InnerException.GetType().Name);
             }
-            Recorder.Current.Record($"loads {Module1.bh}, exit list {(Module1.__onexitbegin_app_domain == null ? "run" : "kept")}");
+            Recorder.Current.Record($"loads {Module1.loadCount}, exit list {(Module1.__onexitbegin_app_domain == null ? "run" : "kept")}");
         });
 
         Assert.Equal(new[] { "The C++ module failed to load during native initialization.\nInvalidOperationException", "loads 1, exit list run" }, recorder.Lines);
