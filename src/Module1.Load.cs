@@ -102,14 +102,14 @@ internal partial class Module1
     // Mono gives this process one domain, so the default domain's work runs here directly.
     internal static unsafe void KeepDefaultDomainAlive()
     {
-        Module1.KeepAliveCallback((void*)0);
+        Module1.KeepAliveCallback(null);
     }
 
     internal static unsafe void CleanupDefaultDomain()
     {
         if (processInitialized || nativeInitialized)
         {
-            Module1.UninitializeDefaultDomain((void*)0);
+            Module1.UninitializeDefaultDomain(null);
         }
     }
 
@@ -178,15 +178,14 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void ReleaseQueueAtExit()
     {
-        QueueRoot* p0 = g_pQueue;
-        if (p0 != null)
+        if (g_pQueue != null)
         {
-            IntPtr intPtr = new IntPtr(*(int*)p0);
+            IntPtr intPtr = new IntPtr(*(int*)g_pQueue);
             GCHandle gcHandle = (GCHandle)intPtr;
             gcHandle.Free();
-            *(int*)p0 = 0;
-            Module1.delete(p0);
-            g_pQueue = (QueueRoot*)0;
+            *(int*)g_pQueue = 0;
+            Module1.delete(g_pQueue);
+            g_pQueue = null;
             g_bQueue = 0;
         }
     }

@@ -62,15 +62,15 @@ internal partial class Module1
     public static extern void Sleep(uint p0);
 
     [SuppressUnmanagedCodeSecurity]
-    public static void ThrowLoadError(string p0, Exception p1)
+    public static void ThrowLoadError(string message, Exception innerException)
     {
-        throw new InvalidOperationException(p0, p1);
+        throw new InvalidOperationException(message, innerException);
     }
 
     [SuppressUnmanagedCodeSecurity]
-    public static void ThrowLoadError(string p0)
+    public static void ThrowLoadError(string message)
     {
-        throw new InvalidOperationException(p0);
+        throw new InvalidOperationException(message);
     }
 
     [DllImport("msvcm90.dll", EntryPoint = "ReportFatalError", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -79,17 +79,17 @@ internal partial class Module1
     public static extern void ReportFatalError();
 
     [SuppressUnmanagedCodeSecurity]
-    public static void ThrowNestedLoadError(Exception p0, Exception p1)
+    public static void ThrowNestedLoadError(Exception innerException, Exception cleanupException)
     {
         // The load error stays first; a failure of the cleanup after it follows.
-        throw new AggregateException("The C++ module failed to load, and its cleanup failed too.\n", Array.FindAll(new[] { p0, p1 }, e => e != null));
+        throw new AggregateException("The C++ module failed to load, and its cleanup failed too.\n", Array.FindAll(new[] { innerException, cleanupException }, e => e != null));
     }
 
     [SuppressUnmanagedCodeSecurity]
-    public static void RegisterUninitializer(EventHandler p0)
+    public static void RegisterUninitializer(EventHandler handler)
     {
-        AppDomain.CurrentDomain.DomainUnload += p0;
-        AppDomain.CurrentDomain.ProcessExit += p0;
+        AppDomain.CurrentDomain.DomainUnload += handler;
+        AppDomain.CurrentDomain.ProcessExit += handler;
     }
 
     [DllImport("msvcr90.dll", EntryPoint = "_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -290,7 +290,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsCleanup()
     {
-        return HasProcessPart() && !processInitialized || HasNativePart() && !nativeInitialized && __native_startup_state == 0;
+        return HasProcessPart() && !processInitialized || HasNativePart() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
     internal static void ResetInitialized()
@@ -310,22 +310,22 @@ internal partial class Module1
 
     internal static void ResetProcessState()
     {
-        Module1.processState = (CrtImplementationDetails.Progress.State)(0);
+        Module1.processState = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     internal static void ResetNativeState()
     {
-        Module1.nativeState = (CrtImplementationDetails.Progress.State)(0);
+        Module1.nativeState = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     internal static void ResetAppDomainState()
     {
-        Module1.appDomainState = (CrtImplementationDetails.Progress.State)(0);
+        Module1.appDomainState = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     internal static void ResetVtablesState()
     {
-        Module1.vtablesState = (CrtImplementationDetails.Progress.State)(0);
+        Module1.vtablesState = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* t)
@@ -357,7 +357,7 @@ internal partial class Module1
         if (nativeStartedHere)
         {
             _cexit();
-            __native_startup_state = (__enative_startup_state)(0);
+            __native_startup_state = __enative_startup_state.__uninitialized;
             nativeStartedHere = false;
         }
         nativeInitialized = false;
@@ -406,7 +406,6 @@ internal partial class Module1
         catch
         {
             ThrowNestedLoadError(innerException, null);
-            return;
         }
     }
 
@@ -506,7 +505,7 @@ internal partial class Module1
 
     internal static unsafe void RegisterExitHandler()
     {
-        _atexit_m_appdomain((delegate*<void>)(&ReleaseQueueAtExit));
+        _atexit_m_appdomain(&ReleaseQueueAtExit);
     }
 
     [DebuggerStepThrough]
@@ -528,9 +527,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (EnsureReady() == flag)
+        if (EnsureReady())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_m = (void**)intPtr.ToPointer();
@@ -544,8 +542,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (EnsureReady() == flag)
+        if (EnsureReady())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (void**)intPtr.ToPointer();
@@ -566,7 +563,7 @@ internal partial class Module1
         if (num != 0)
         {
             IntPtr intPtr = new IntPtr(num);
-            return (ValueType)(GCHandle.FromIntPtr(intPtr));
+            return GCHandle.FromIntPtr(intPtr);
         }
         return null;
     }
@@ -632,7 +629,7 @@ internal partial class Module1
             }
             else
             {
-                result = (QueueRoot*)0;
+                result = null;
             }
             flag = true;
         }
@@ -669,7 +666,7 @@ internal partial class Module1
             }
             else
             {
-                ptr = (WatchingServiceRoot*)0;
+                ptr = null;
             }
             flag = true;
         }
@@ -695,16 +692,13 @@ internal partial class Module1
         {
             CloseMain(t);
         }
-        WatchingServiceRoot* p0;
-        QueueRoot* p1;
         WatchingServiceRoot* ptr = (WatchingServiceRoot*)(*(int*)((byte*)t + 2168));
         if (ptr != null)
         {
-            p0 = ptr;
-            IntPtr intPtr = new IntPtr(*(int*)p0);
+            IntPtr intPtr = new IntPtr(*(int*)ptr);
             GCHandle gcHandle = (GCHandle)intPtr;
             gcHandle.Free();
-            *(int*)p0 = 0;
+            *(int*)ptr = 0;
             Module1.delete(ptr);
             *(int*)((byte*)t + 2168) = 0;
         }
@@ -713,13 +707,12 @@ internal partial class Module1
         // otherwise other instances still use it.
         if (g_dwObjectCount <= 1u && g_pQueue != null)
         {
-            p1 = g_pQueue;
             IntPtr intPtr = new IntPtr(*(int*)g_pQueue);
             GCHandle gcHandle = (GCHandle)intPtr;
             gcHandle.Free();
-            *(int*)p1 = 0;
+            *(int*)g_pQueue = 0;
             Module1.delete(g_pQueue);
-            g_pQueue = (QueueRoot*)0;
+            g_pQueue = null;
             g_bQueue = 0;
         }
         return 0;
@@ -731,7 +724,6 @@ internal partial class Module1
         {
             RunEventLoop((CMain*)pUserContext, bRun, hWait);
         }
-        return;
     }
 
     /// <summary>
@@ -953,7 +945,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool KeyLess(std.less* t, uint* _Left, uint* _Right)
     {
-        return (uint)(*(int*)_Left) < (uint)(*(int*)_Right);
+        return *_Left < *_Right;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -961,12 +953,11 @@ internal partial class Module1
     {
         // Comparing iterators from different containers, or one with no container, is reported as
         // an invalid parameter before the node pointers are compared.
-        uint num = (uint)(*(int*)t);
-        if (num == 0u || (int)num != *(int*)_Right)
+        if (*(int*)t == 0 || *(int*)t != *(int*)_Right)
         {
             Module1._invalid_parameter_noinfo();
         }
-        return (byte)(((*(int*)((byte*)t + 4) == *(int*)((byte*)_Right + 4)) ? 1u : 0u)) != 0;
+        return *(int*)((byte*)t + 4) == *(int*)((byte*)_Right + 4);
     }
 
     internal static unsafe std._Tree_nod._Node* IteratorNode(std.map.const_iterator* t)
@@ -1042,21 +1033,17 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void EraseSubtree(std.map* t, std._Tree_nod._Node* _Rootnode)
     {
-        std._Tree_nod._Node* node;
         std._Tree_nod._Node* next;
         if (*(sbyte*)((byte*)_Rootnode + 25) == 0)
         {
-            node = _Rootnode;
             do
             {
-                Module1.EraseSubtree(t, (std._Tree_nod._Node*)(*(int*)((byte*)node + 8)));
-                next = (std._Tree_nod._Node*)(*(int*)node);
+                Module1.EraseSubtree(t, (std._Tree_nod._Node*)(*(int*)((byte*)_Rootnode + 8)));
+                next = (std._Tree_nod._Node*)(*(int*)_Rootnode);
                 Module1.delete(_Rootnode);
                 _Rootnode = next;
-                node = next;
             } while (*(sbyte*)((byte*)next + 25) == 0);
         }
-        return;
     }
 
     /// <summary>
@@ -1073,11 +1060,11 @@ internal partial class Module1
         {
             if (ptr != null)
             {
-                pMain = (CMain*)Module1.ConstructMain(ptr);
+                pMain = Module1.ConstructMain(ptr);
             }
             else
             {
-                pMain = (CMain*)0;
+                pMain = null;
             }
             flag = true;
         }
@@ -1090,11 +1077,11 @@ internal partial class Module1
         }
         if (pMain == null)
         {
-            return (void*)0;
+            return null;
         }
-        // The result of InitMain is ignored; it always returns 0 in the code shown.
+        // The result of InitMain is ignored; it always returns 0.
         Module1.InitMain(pMain);
-        return (void*)pMain;
+        return pMain;
     }
 
     /// <summary>
@@ -1104,7 +1091,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int NAHP_UnInit(void* hDeviceHandle)
     {
-        if (hDeviceHandle == (void*)0)
+        if (hDeviceHandle == null)
         {
             return -1;
         }
@@ -1116,7 +1103,7 @@ internal partial class Module1
 
     internal static unsafe int NAHP_Open(void* hDeviceHandle, tagNAHPDeviceInfo* pDevInfo)
     {
-        if (hDeviceHandle == (void*)0)
+        if (hDeviceHandle == null)
         {
             return -1;
         }
@@ -1129,7 +1116,7 @@ internal partial class Module1
 
     internal static unsafe int NAHP_Close(void* hDeviceHandle)
     {
-        if (hDeviceHandle == (void*)0)
+        if (hDeviceHandle == null)
         {
             return -1;
         }
@@ -1140,7 +1127,7 @@ internal partial class Module1
     {
         // Every exported entry point checks the handle first and returns -1 for null, so -1 always
         // means a missing handle.
-        if (hDeviceHandle == (void*)0)
+        if (hDeviceHandle == null)
         {
             return -1;
         }
